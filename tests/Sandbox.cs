@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using TelviRio;
 using Xunit;
 
 // The tests share the test host's registry and state folder, so they run one at a time.
@@ -20,7 +19,7 @@ namespace TelviRio.Tests
         public static readonly string Backups = Path.Combine(StateRoot, "Backups");
         public const string InstallKey = @"Software\Blizzard Entertainment\Diablo II";
 
-        // Clears what the launcher keeps: the production value, the InstallPath and its state folder.
+        // Clears what the launcher keeps: the production key, the InstallPath key and its state folder.
         public static void Reset()
         {
             foreach (string key in new[] { GatewayStore.ProductionKey, InstallKey })
